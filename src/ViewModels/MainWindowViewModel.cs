@@ -1,0 +1,102 @@
+using CommunityToolkit.Mvvm.ComponentModel;
+using CommunityToolkit.Mvvm.Input;
+using System.Collections.Generic;
+using System.Windows.Controls;
+
+namespace ObroBex.ViewModels
+{
+    public partial class MainWindowViewModel : ObservableObject
+    {
+        private static MainWindowViewModel _instance;
+
+        [ObservableProperty]
+        private NavigationDestination _currentDestination;
+
+        [ObservableProperty]
+        private UserControl _currentView;
+
+        [ObservableProperty]
+        private bool _canGoBack;
+        
+        [ObservableProperty]
+        private string _windowTitle = "DNS Explorer";
+
+        public static MainWindowViewModel Instance
+        {
+            get
+            {
+                // Created on first access; the private constructor makes this the only instance.
+                if (_instance is null)
+                    _instance = new MainWindowViewModel();
+
+                return _instance;
+            }
+        }
+
+        private readonly Stack<NavigationDestination> _navigationHistory = new();
+
+        private MainWindowViewModel()
+        {
+        }
+
+        public void NavigateTo(NavigationDestination destination)
+        {
+            // Re-selecting the current screen records nothing, so history never holds a no-op
+            // step.
+            if (CurrentDestination != destination)
+            {
+                // The first call pushes the field's initial default value, so GoBack can return to
+                // whatever screen that value names.
+                _navigationHistory.Push(CurrentDestination);
+                CurrentDestination = destination;
+                CanGoBack = _navigationHistory.Count > 0;
+                UpdateWindowTitle();
+            }
+        }
+
+        [RelayCommand]
+        public void GoBack()
+        {
+            if (_navigationHistory.Count > 0)
+            {
+                // The screen being left is not saved, so there is no forward history.
+                CurrentDestination = _navigationHistory.Pop();
+                CanGoBack = _navigationHistory.Count > 0;
+                UpdateWindowTitle();
+            }
+        }
+
+        [RelayCommand]
+        public void NavigateToMainMenu()
+        {
+            // The history is cleared even when already on the main menu, so GoBack can never
+            // return past this point.
+            _navigationHistory.Clear();
+            CurrentDestination = NavigationDestination.MainMenu;
+            CanGoBack = false;
+            UpdateWindowTitle();
+        }
+
+        private void UpdateWindowTitle()
+        {
+            // Destinations not listed fall back to the plain title; SubscriptionDetails is shown
+            // as "Settings".
+            WindowTitle = CurrentDestination switch
+            {
+                NavigationDestination.MainMenu => "DNS Explorer",
+                NavigationDestination.DomainQuickScan => "DNS Explorer - Domain QuickScan",
+                NavigationDestination.AdvancedLookup => "DNS Explorer - Advanced Lookup",
+                NavigationDestination.SubdomainLookup => "DNS Explorer - Subdomain Lookup",
+                NavigationDestination.ReverseDNSLookup => "DNS Explorer - Reverse DNS Lookup",
+                NavigationDestination.DomainProfileReport => "DNS Explorer - Domain Profile Report",
+                NavigationDestination.EmailExplorer => "DNS Explorer - Email Explorer",
+                NavigationDestination.MyDomains => "DNS Explorer - My Domains",
+                NavigationDestination.MatchCompare => "DNS Explorer - Match/Compare/Merge",
+                NavigationDestination.Combinator => "DNS Explorer - Report Combinator",
+                NavigationDestination.LicenseActivation => "DNS Explorer - License Activation",
+                NavigationDestination.SubscriptionDetails => "DNS Explorer - Settings",
+                _ => "DNS Explorer"
+            };
+        }
+    }
+}

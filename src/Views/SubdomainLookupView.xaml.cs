@@ -1,0 +1,116 @@
+using System.IO;
+using System.Windows;
+using System.Windows.Controls;
+using ObroBex.ViewModels;
+
+namespace ObroBex.Views
+{
+    /// <summary>
+    /// Interaction logic for SubdomainLookupView.xaml
+    /// </summary>
+    public partial class SubdomainLookupView : UserControl
+    {
+        /// <summary>
+        /// DataContext must already be a SubdomainLookupViewModel when any handler runs. Otherwise
+        /// the cast or the member access throws.
+        /// </summary>
+        private SubdomainLookupViewModel ViewModel => (SubdomainLookupViewModel)DataContext;
+        
+        public SubdomainLookupView()
+        {
+            InitializeComponent();
+        }
+        
+        private void BackButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel.IsProcessing)
+            {
+                BackWarningDialog.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                MainWindowViewModel.Instance.GoBack();
+            }
+        }
+        
+        /// <summary>
+        /// Leaving the box runs the validate-and-normalize command on the typed domain list.
+        /// </summary>
+        private void DomainTextBox_LostFocus(object sender, RoutedEventArgs e)
+        {
+            ViewModel.ValidateAndNormalizeDomainsCommand.Execute(null);
+        }
+        
+        private void OnFileDrop(object sender, DragEventArgs e)
+        {
+            // The same conditions as OnDragOver apply, so a drop is refused while a job runs or
+            // while file input is off.
+            if (!ViewModel.UseFileInput || ViewModel.IsProcessing)
+                return;
+                
+            if (e.Data.GetDataPresent(DataFormats.FileDrop))
+            {
+                string[]? files = (string[]?)e.Data.GetData(DataFormats.FileDrop);
+                if (files != null && files.Length > 0)
+                {
+                    // Only the first of several dropped files is used. The extension is not
+                    // rechecked here.
+                    ViewModel.HandleFileDrop(files[0]);
+                }
+            }
+        }
+        
+        private void OnDragOver(object sender, DragEventArgs e)
+        {
+            bool isValid = false;
+            
+            if (e.Data.GetDataPresent(DataFormats.FileDrop) && ViewModel.UseFileInput && !ViewModel.IsProcessing)
+            {
+                string[]? files = (string[]?)e.Data.GetData(DataFormats.FileDrop);
+                if (files != null && files.Length > 0)
+                {
+                    // Comparison is case-insensitive through lower-casing. A path with no
+                    // extension gives an empty string and is rejected.
+                    string extension = Path.GetExtension(files[0]).ToLowerInvariant();
+                    isValid = extension == ".txt" || extension == ".csv";
+                }
+            }
+            
+            e.Effects = isValid ? DragDropEffects.Copy : DragDropEffects.None;
+            // Marking the event handled keeps the effect set here in place.
+            e.Handled = true;
+        }
+
+        private void StopButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Confirmation is shown only during a running job. Otherwise the click is ignored.
+            if (ViewModel.IsProcessing)
+            {
+                StopConfirmationDialog.Visibility = Visibility.Visible;
+            }
+        }
+
+        private void CancelStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+        }
+
+        private void ConfirmStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+            ViewModel.StopProcessingCommand.Execute(null);
+        }
+
+        private void StayOnPageButton_Click(object sender, RoutedEventArgs e)
+        {
+            BackWarningDialog.Visibility = Visibility.Collapsed;
+        }
+
+        private void StopAndGoBackButton_Click(object sender, RoutedEventArgs e)
+        {
+            // The overlay is hidden before ForceGoBack, so it is not left showing on this view.
+            BackWarningDialog.Visibility = Visibility.Collapsed;
+            ViewModel.ForceGoBack();
+        }
+    }
+}
