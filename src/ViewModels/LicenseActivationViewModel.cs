@@ -297,6 +297,12 @@ namespace ObroBex.ViewModels
 
         partial void OnNameChanged(string value) => OnPropertyChanged(nameof(CanActivate));
 
+        partial void OnCurrentErrorCategoryChanged(ErrorCategory? value)
+        {
+            OnPropertyChanged(nameof(ErrorCategoryTitle));
+            OnPropertyChanged(nameof(TroubleshootingSteps));
+        }
+
         /// <summary>
         /// Computed properties raise no change events of their own. Every input read by CanActivate
         /// must raise it from its change hook, including any new condition added later.

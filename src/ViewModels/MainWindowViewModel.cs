@@ -2,6 +2,8 @@ using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using System.Collections.Generic;
 using System.Windows.Controls;
+using ObroBex.Services;
+using ObroBex.Views;
 
 namespace ObroBex.ViewModels
 {
@@ -73,8 +75,37 @@ namespace ObroBex.ViewModels
             // return past this point.
             _navigationHistory.Clear();
             CurrentDestination = NavigationDestination.MainMenu;
+            // The first call finds MainMenu already set, as the default value, so no change made
+            // the view.
+            CurrentView ??= CreateView(CurrentDestination);
             CanGoBack = false;
             UpdateWindowTitle();
+        }
+
+        partial void OnCurrentDestinationChanged(NavigationDestination value)
+        {
+            CurrentView = CreateView(value);
+        }
+
+        /// <summary>
+        /// Each visit gets a new view and view model. The activation screen can be left only while
+        /// a licence is valid, so it can't be dismissed from an unlicensed start.
+        /// </summary>
+        private static UserControl CreateView(NavigationDestination destination)
+        {
+            return destination switch
+            {
+                NavigationDestination.MainMenu => new PlaceholderView("Main Menu", "Choose a tool."),
+                NavigationDestination.SubdomainLookup => new SubdomainLookupView { DataContext = new SubdomainLookupViewModel() },
+                NavigationDestination.ReverseDNSLookup => new ReverseDNSView { DataContext = new ReverseDNSViewModel() },
+                NavigationDestination.Combinator => new ReportCombinatorView { DataContext = new ReportCombinatorViewModel() },
+                NavigationDestination.LicenseActivation => new LicenseActivationView
+                {
+                    DataContext = new LicenseActivationViewModel(LicenseManager.Instance.IsLicenseValid)
+                },
+                NavigationDestination.SubscriptionDetails => new SubscriptionDetailsView(),
+                _ => new PlaceholderView(destination.ToString(), "This tool's screen is not available yet.")
+            };
         }
 
         private void UpdateWindowTitle()
