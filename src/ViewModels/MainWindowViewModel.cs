@@ -96,15 +96,21 @@ namespace ObroBex.ViewModels
             return destination switch
             {
                 NavigationDestination.MainMenu => new PlaceholderView("Main Menu", "Choose a tool."),
+                NavigationDestination.DomainQuickScan => new DomainQuickScanView { DataContext = new DomainQuickScanViewModel() },
+                NavigationDestination.AdvancedLookup => new AdvancedLookupView { DataContext = new AdvancedLookupViewModel() },
                 NavigationDestination.SubdomainLookup => new SubdomainLookupView { DataContext = new SubdomainLookupViewModel() },
                 NavigationDestination.ReverseDNSLookup => new ReverseDNSView { DataContext = new ReverseDNSViewModel() },
+                NavigationDestination.DomainProfileReport => new DomainProfileReportView { DataContext = new DomainProfileReportViewModel() },
+                NavigationDestination.EmailExplorer => new EmailExplorerView { DataContext = new EmailExplorerViewModel() },
+                NavigationDestination.MyDomains => new MyDomainsView { DataContext = new MyDomainsViewModel() },
+                NavigationDestination.MatchCompare => new MatchCompareMergeView { DataContext = new MatchCompareMergeViewModel() },
                 NavigationDestination.Combinator => new ReportCombinatorView { DataContext = new ReportCombinatorViewModel() },
                 NavigationDestination.LicenseActivation => new LicenseActivationView
                 {
                     DataContext = new LicenseActivationViewModel(LicenseManager.Instance.IsLicenseValid)
                 },
                 NavigationDestination.SubscriptionDetails => new SubscriptionDetailsView(),
-                _ => new PlaceholderView(destination.ToString(), "This tool's screen is not available yet.")
+                _ => throw new ArgumentOutOfRangeException(nameof(destination))
             };
         }
 

@@ -1,3 +1,4 @@
+using System;
 using System.Windows;
 using System.Windows.Controls;
 using ObroBex.ViewModels;
@@ -46,6 +47,26 @@ namespace ObroBex.Views
             InstructionsDialog.Visibility = Visibility.Collapsed;
         }
 
+        private void StopButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Confirmation is asked only while a job runs. Otherwise Stop does nothing.
+            if (ViewModel.IsProcessing)
+            {
+                StopConfirmationDialog.Visibility = Visibility.Visible;
+            }
+        }
+
+        private void CancelStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+        }
+
+        private void ConfirmStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+            ViewModel.StopProcessingCommand.Execute(null);
+        }
+
         private void StayOnPageButton_Click(object sender, RoutedEventArgs e)
         {
             BackWarningDialog.Visibility = Visibility.Collapsed;
@@ -56,6 +77,20 @@ namespace ObroBex.Views
             // The overlay is hidden before ForceGoBack, so it is not left showing on this view.
             BackWarningDialog.Visibility = Visibility.Collapsed;
             ViewModel.ForceGoBack();
+        }
+
+        /// <summary>
+        /// The dialog is configured each time it opens, since WasStopped differs between runs.
+        /// </summary>
+        private void CompletionOverlay_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (CompletionOverlay.IsVisible)
+                CompletionDialog.Configure(ProcessType.Combinator, ViewModel.WasStopped);
+        }
+
+        private void CompletionDialog_DialogClosed(object? sender, EventArgs e)
+        {
+            ViewModel.DismissCompletionDialogCommand.Execute(null);
         }
     }
 }

@@ -112,5 +112,19 @@ namespace ObroBex.Views
             BackWarningDialog.Visibility = Visibility.Collapsed;
             ViewModel.ForceGoBack();
         }
+
+        /// <summary>
+        /// The dialog is configured each time it opens, since WasStopped differs between runs.
+        /// </summary>
+        private void CompletionOverlay_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (CompletionOverlay.IsVisible)
+                CompletionDialog.Configure(ProcessType.ReverseDNSLookup, ViewModel.WasStopped);
+        }
+
+        private void CompletionDialog_DialogClosed(object? sender, EventArgs e)
+        {
+            ViewModel.DismissCompletionDialogCommand.Execute(null);
+        }
     }
 }

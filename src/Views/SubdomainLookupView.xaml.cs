@@ -1,3 +1,4 @@
+using System;
 using System.IO;
 using System.Windows;
 using System.Windows.Controls;
@@ -111,6 +112,20 @@ namespace ObroBex.Views
             // The overlay is hidden before ForceGoBack, so it is not left showing on this view.
             BackWarningDialog.Visibility = Visibility.Collapsed;
             ViewModel.ForceGoBack();
+        }
+
+        /// <summary>
+        /// The dialog is configured each time it opens, since WasStopped differs between runs.
+        /// </summary>
+        private void CompletionOverlay_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (CompletionOverlay.IsVisible)
+                CompletionDialog.Configure(ProcessType.SubdomainLookup, ViewModel.WasStopped);
+        }
+
+        private void CompletionDialog_DialogClosed(object? sender, EventArgs e)
+        {
+            ViewModel.DismissCompletionDialogCommand.Execute(null);
         }
     }
 }

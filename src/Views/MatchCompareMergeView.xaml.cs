@@ -1,0 +1,82 @@
+using System;
+using System.Windows;
+using System.Windows.Controls;
+using ObroBex.ViewModels;
+
+namespace ObroBex.Views
+{
+    /// <summary>
+    /// Interaction logic for MatchCompareMergeView.xaml
+    /// </summary>
+    public partial class MatchCompareMergeView : UserControl
+    {
+        /// <summary>
+        /// DataContext must already be a MatchCompareMergeViewModel when any handler runs. Otherwise the cast or the
+        /// member access throws.
+        /// </summary>
+        private MatchCompareMergeViewModel ViewModel => (MatchCompareMergeViewModel)DataContext;
+
+        public MatchCompareMergeView()
+        {
+            InitializeComponent();
+        }
+
+        private void BackButton_Click(object sender, RoutedEventArgs e)
+        {
+            if (ViewModel.IsProcessing)
+            {
+                BackWarningDialog.Visibility = Visibility.Visible;
+            }
+            else
+            {
+                MainWindowViewModel.Instance.GoBack();
+            }
+        }
+
+        private void StopButton_Click(object sender, RoutedEventArgs e)
+        {
+            // Confirmation is asked only while a job runs. Otherwise Stop does nothing.
+            if (ViewModel.IsProcessing)
+            {
+                StopConfirmationDialog.Visibility = Visibility.Visible;
+            }
+        }
+
+        private void CancelStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+        }
+
+        private void ConfirmStopButton_Click(object sender, RoutedEventArgs e)
+        {
+            StopConfirmationDialog.Visibility = Visibility.Collapsed;
+            ViewModel.StopProcessingCommand.Execute(null);
+        }
+
+        private void StayOnPageButton_Click(object sender, RoutedEventArgs e)
+        {
+            BackWarningDialog.Visibility = Visibility.Collapsed;
+        }
+
+        private void StopAndGoBackButton_Click(object sender, RoutedEventArgs e)
+        {
+            // The overlay is hidden before ForceGoBack, so it is not left showing on this view.
+            BackWarningDialog.Visibility = Visibility.Collapsed;
+            ViewModel.ForceGoBack();
+        }
+
+        /// <summary>
+        /// The dialog is configured each time it opens, since WasStopped differs between runs.
+        /// </summary>
+        private void CompletionOverlay_IsVisibleChanged(object sender, DependencyPropertyChangedEventArgs e)
+        {
+            if (CompletionOverlay.IsVisible)
+                CompletionDialog.Configure(ProcessType.MatchMerge, ViewModel.WasStopped);
+        }
+
+        private void CompletionDialog_DialogClosed(object? sender, EventArgs e)
+        {
+            ViewModel.DismissCompletionDialogCommand.Execute(null);
+        }
+    }
+}
