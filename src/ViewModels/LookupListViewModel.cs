@@ -268,14 +268,6 @@ public abstract partial class LookupListViewModel : ObservableObject
         _executor.Stop();
     }
 
-    [RelayCommand]
-    private void GoBack()
-    {
-        if (IsProcessing)
-            return;
-        MainWindowViewModel.Instance.GoBack();
-    }
-
     public void ForceGoBack()
     {
         StopProcessing();
