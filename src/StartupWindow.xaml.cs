@@ -1,4 +1,5 @@
 using System.Windows;
+using ObroBex.Services;
 using ObroBex.ViewModels;
 
 namespace ObroBex;
@@ -44,10 +45,12 @@ public partial class StartupWindow : Window
     }
 
     /// <summary>
-    /// The activation screen is made while no licence is valid, so it offers no way back.
+    /// The licence manager takes the start's verdict, so an activation screen offers a way back
+    /// only when the start admitted the user.
     /// </summary>
     private void OpenMainWindow(NavigationDestination destination)
     {
+        LicenseManager.Instance.IsLicenseValid = _viewModel.LicenseValid;
         var mainWindow = new MainWindow();
         Application.Current.MainWindow = mainWindow;
         if (destination == NavigationDestination.MainMenu)
