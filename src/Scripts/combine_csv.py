@@ -20,7 +20,7 @@ def main():
         files = sorted(
             os.path.join(args.folder, name) for name in os.listdir(args.folder)
             if name.lower().endswith(".csv") and os.path.isfile(os.path.join(args.folder, name))
-            and os.path.abspath(os.path.join(args.folder, name)) != output)
+            and os.path.normcase(os.path.abspath(os.path.join(args.folder, name))) != os.path.normcase(output))
     except OSError as e:
         print(e, file=sys.stderr)
         return 1

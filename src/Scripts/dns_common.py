@@ -59,7 +59,7 @@ def normalize_ip(text):
 
 def read_items(path, header, normalize):
     """The valid, distinct items of a typed list or of the user's .txt or .csv file. A CSV file
-    gives its column headed `header` when it has one, else its first column."""
+    gives its column headed `header` when it has one, else every cell."""
     with open(path, encoding="utf-8-sig", newline="") as f:
         text = f.read()
     if path.lower().endswith(".csv"):
@@ -69,7 +69,7 @@ def read_items(path, header, normalize):
             column = names.index(header.lower())
             cells = [row[column] for row in rows[1:] if len(row) > column]
         else:
-            cells = [row[0] for row in rows]
+            cells = [cell for row in rows for cell in row]
     else:
         cells = re.split(r"[\s,]+", text)
     items, seen = [], set()
@@ -100,8 +100,11 @@ def query(resolver, name, rdtype):
 
 
 def txt_starting(resolver, name, prefix):
-    values, _ = query(resolver, name, "TXT")
-    return [v for v in values if v.lower().startswith(prefix)]
+    """(values, error) for name's TXT records that start with prefix; a name that doesn't exist
+    has none, which is not an error."""
+    values, error = query(resolver, name, "TXT")
+    failed = error and error != DOES_NOT_EXIST
+    return [v for v in values if v.lower().startswith(prefix)], f"{error} for {name}" if failed else None
 
 
 def domain_records(resolver, domain, include_dkim=False, include_location=False, selectors=None):
@@ -118,12 +121,17 @@ def domain_records(resolver, domain, include_dkim=False, include_location=False,
         values, error = query(resolver, domain, rdtype)
         row[rdtype] = "; ".join(values)
         errors += [error] if error else []
-    row["SPF"] = "; ".join(txt_starting(resolver, domain, "v=spf1"))
-    row["DMARC"] = "; ".join(txt_starting(resolver, f"_dmarc.{domain}", "v=dmarc1"))
+    for column, name, prefix in (("SPF", domain, "v=spf1"), ("DMARC", f"_dmarc.{domain}", "v=dmarc1")):
+        values, error = txt_starting(resolver, name, prefix)
+        row[column] = "; ".join(values)
+        errors += [error] if error else []
     if include_dkim:
-        row["DKIM"] = "; ".join(
-            f"{s}: {v}" for s in (selectors or DKIM_SELECTORS)
-            for v in query(resolver, f"{s}._domainkey.{domain}", "TXT")[0] if "p=" in v)
+        found = []
+        for s in selectors or DKIM_SELECTORS:
+            values, error = txt_starting(resolver, f"{s}._domainkey.{domain}", "")
+            found += [f"{s}: {v}" for v in values if "p=" in v]
+            errors += [error] if error else []
+        row["DKIM"] = "; ".join(found)
     if include_location:
         row["Location"] = "; ".join(f"{a}: {country(a)}" for a in addresses)
     row["Error"] = "; ".join(errors)

@@ -7,10 +7,10 @@ from dns_common import normalize_email, parse_args, query, run_tool, txt_startin
 def email_rows(resolver, email):
     domain = email.split("@", 1)[1]
     mx, error = query(resolver, domain, "MX")
-    yield {"Email Address": email, "Domain": domain, "MX": "; ".join(mx),
-           "SPF": "; ".join(txt_starting(resolver, domain, "v=spf1")),
-           "DMARC": "; ".join(txt_starting(resolver, f"_dmarc.{domain}", "v=dmarc1")),
-           "Error": error or ""}
+    spf, spf_error = txt_starting(resolver, domain, "v=spf1")
+    dmarc, dmarc_error = txt_starting(resolver, f"_dmarc.{domain}", "v=dmarc1")
+    yield {"Email Address": email, "Domain": domain, "MX": "; ".join(mx), "SPF": "; ".join(spf),
+           "DMARC": "; ".join(dmarc), "Error": "; ".join(e for e in (error, spf_error, dmarc_error) if e)}
 
 
 if __name__ == "__main__":

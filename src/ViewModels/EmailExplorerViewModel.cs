@@ -256,8 +256,10 @@ public partial class EmailExplorerViewModel : ObservableObject
         }
 
         string inputPath;
+        // The box stays clickable during a run, so the clean-up below follows the mode the run started with.
+        bool isFileMode = UseFileInput;
         
-        if (UseFileInput)
+        if (isFileMode)
         {
             if (string.IsNullOrEmpty(InputFilePath))
             {
@@ -328,7 +330,7 @@ public partial class EmailExplorerViewModel : ObservableObject
             _cts = null;
             
             // Clean up temp file if used
-            if (!UseFileInput && File.Exists(inputPath))
+            if (!isFileMode && File.Exists(inputPath))
             {
                 try { File.Delete(inputPath); } catch { }
             }

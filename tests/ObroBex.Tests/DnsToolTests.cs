@@ -93,12 +93,13 @@ public class DnsToolTests
     }
 
     [Fact]
-    public async Task SubdomainLookupListsTheCommonNamesThatResolve()
+    public async Task SubdomainLookupListsTheCommonNamesThatResolveForEveryCellOfACsvWithoutADomainColumn()
     {
         var lines = await RunAsync(new ScriptExecutionArgs
         {
             Mode = ScriptMode.Subdomain,
-            InputFile = Write("domains.txt", "other.test\nmissing.example.test")
+            InputFile = Write("domains.csv", "Company,Website\nOther,other.test\nGone,missing.example.test\n"),
+            IsFileMode = true
         });
 
         Assert.Equal(new[]
