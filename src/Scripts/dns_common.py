@@ -58,7 +58,7 @@ def normalize_ip(text):
 
 
 def read_items(path, header, normalize):
-    """The valid, distinct items of a typed list or of the user's .txt or .csv file. A CSV file
+    """The valid items, distinct whatever their case, of a typed list or of the user's .txt or .csv file. A CSV file
     gives its column headed `header` when it has one, else every cell."""
     with open(path, encoding="utf-8-sig", newline="") as f:
         text = f.read()
@@ -75,8 +75,8 @@ def read_items(path, header, normalize):
     items, seen = [], set()
     for cell in cells:
         item = normalize(cell)
-        if item and item not in seen:
-            seen.add(item)
+        if item and item.lower() not in seen:
+            seen.add(item.lower())
             items.append(item)
     return items
 

@@ -203,7 +203,7 @@ public partial class AdvancedLookupViewModel : ObservableObject
             .Select(NormalizeDomain)
             .Where(d => d != null)
             .Cast<string>()
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         DomainCount = domains.Count;

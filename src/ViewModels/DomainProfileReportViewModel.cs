@@ -281,9 +281,9 @@ public partial class DomainProfileReportViewModel : ObservableObject
     }
 
     /// <summary>
-    /// Rewrites the text box as one normalised, valid, distinct domain per line. Distinct is
-    /// case-sensitive, so "A.com" and "a.com" both stay. Assigning DomainText re-runs
-    /// UpdateDomainCount, which gives the same count on the normalised text.
+    /// Rewrites the text box as one normalised, valid, distinct domain per line; "A.com" and
+    /// "a.com" count as one. Assigning DomainText re-runs UpdateDomainCount, which gives the same
+    /// count on the normalised text.
     /// </summary>
     [RelayCommand]
     private void ValidateAndNormalizeDomains()
@@ -300,7 +300,7 @@ public partial class DomainProfileReportViewModel : ObservableObject
             .Where(d => !string.IsNullOrEmpty(d))
             .Select(NormalizeDomain)
             .Where(d => d != null)
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         DomainCount = domains.Count;
@@ -753,7 +753,7 @@ public partial class DomainProfileReportViewModel : ObservableObject
             .Where(d => !string.IsNullOrEmpty(d))
             .Select(NormalizeDomain)
             .Where(d => d != null)
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToArray()!;
     }
 

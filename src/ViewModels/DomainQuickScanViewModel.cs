@@ -172,7 +172,7 @@ public partial class DomainQuickScanViewModel : ObservableObject
             .Where(d => !string.IsNullOrEmpty(d))
             .Select(NormalizeDomain)
             .Where(d => d != null)
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         DomainCount = validDomains.Count;

@@ -117,7 +117,7 @@ public abstract partial class LookupListViewModel : ObservableObject
         var items = ItemText.Split(Separators, StringSplitOptions.RemoveEmptyEntries)
             .Select(Normalize)
             .Where(i => i != null)
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
         var normalizedText = string.Join("\n", items);
         if (normalizedText != ItemText)

@@ -125,7 +125,7 @@ public partial class MyDomainsViewModel : ObservableObject
             .Select(NormalizeDomain)
             .Where(d => d != null)
             .Select(d => d!)
-            .Distinct()
+            .Distinct(StringComparer.OrdinalIgnoreCase)
             .ToList();
 
         DomainCount = normalized.Count;

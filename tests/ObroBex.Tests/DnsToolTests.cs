@@ -61,17 +61,18 @@ public class DnsToolTests
     }
 
     [Fact]
-    public async Task MyDomainsLooksUpTheGivenDkimSelectorsOnly()
+    public async Task MyDomainsLooksUpEachDomainOnceWhateverItsCaseAndTheGivenDkimSelectorsOnly()
     {
         var lines = await RunAsync(new ScriptExecutionArgs
         {
             Mode = ScriptMode.MyDomains,
-            InputFile = Write("mydomains.txt", "example.test"),
+            InputFile = Write("mydomains.txt", "example.test\nExample.TEST"),
             IncludeDKIM = true,
             DKIMSelectors = "default,google"
         });
 
         Assert.Equal("Domain,A,AAAA,MX,NS,SPF,DMARC,DKIM,Error", lines[0]);
+        Assert.Equal(2, lines.Length);
         Assert.EndsWith("rua=mailto:dmarc@example.test,,", lines[1]);
     }
 
