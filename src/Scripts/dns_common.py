@@ -58,8 +58,8 @@ def normalize_ip(text):
 
 
 def read_items(path, header, normalize):
-    """The valid items, distinct whatever their case, of a typed list or of the user's .txt or .csv file. A CSV file
-    gives its column headed `header` when it has one, else every cell."""
+    """The valid items, distinct whatever their case, of a typed list or of the user's .txt or
+    .csv file. A CSV file gives its column headed `header` when it has one, else every cell."""
     with open(path, encoding="utf-8-sig", newline="") as f:
         text = f.read()
     if path.lower().endswith(".csv"):
