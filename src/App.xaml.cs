@@ -13,7 +13,7 @@ public partial class App : System.Windows.Application
 		base.OnStartup(e);
 
 		// Initialize theme manager on startup
-		_ = ObroBex.Services.ThemeManager.Instance;
+		_ = ThemeManager.Instance;
 
 		// Initialize license manager on startup
 		_ = LicenseManager.Instance;

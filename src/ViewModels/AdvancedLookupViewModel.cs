@@ -504,12 +504,11 @@ public partial class AdvancedLookupViewModel : ObservableObject
     {
         try
         {
-            var startInfo = new System.Diagnostics.ProcessStartInfo
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "https://dns-tools.example/",
                 UseShellExecute = true
-            };
-            System.Diagnostics.Process.Start(startInfo);
+            });
         }
         catch { }
     }
@@ -522,12 +521,11 @@ public partial class AdvancedLookupViewModel : ObservableObject
     {
         try
         {
-            var startInfo = new System.Diagnostics.ProcessStartInfo
+            System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
             {
                 FileName = "https://lite.ip2location.com",
                 UseShellExecute = true
-            };
-            System.Diagnostics.Process.Start(startInfo);
+            });
         }
         catch { }
     }

@@ -1,9 +1,8 @@
 using System.IO;
-using System.Diagnostics.CodeAnalysis;
 using System.Text.Json;
+using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using System.Windows;
-using System.Windows.Threading;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 using ObroBex.Services;
@@ -315,10 +314,10 @@ public partial class DomainProfileReportViewModel : ObservableObject
 
     private static string? NormalizeDomain(string domain)
     {
-        var normalized = System.Text.RegularExpressions.Regex.Replace(
-            domain, @"^(https?://)?", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
-        normalized = System.Text.RegularExpressions.Regex.Replace(
-            normalized, @"^(www\.)?", "", System.Text.RegularExpressions.RegexOptions.IgnoreCase);
+        var normalized = Regex.Replace(
+            domain, @"^(https?://)?", "", RegexOptions.IgnoreCase);
+        normalized = Regex.Replace(
+            normalized, @"^(www\.)?", "", RegexOptions.IgnoreCase);
 
         var slashIndex = normalized.IndexOf('/');
         if (slashIndex >= 0)
@@ -329,8 +328,8 @@ public partial class DomainProfileReportViewModel : ObservableObject
         var domainPattern = @"^[a-zA-Z0-9-]+\.[a-zA-Z0-9.-]+\.[a-zA-Z]{2,}$";
         var simpleDomainPattern = @"^[a-zA-Z0-9-]+\.[a-zA-Z]{2,}$";
 
-        if (System.Text.RegularExpressions.Regex.IsMatch(normalized, domainPattern) ||
-            System.Text.RegularExpressions.Regex.IsMatch(normalized, simpleDomainPattern))
+        if (Regex.IsMatch(normalized, domainPattern) ||
+            Regex.IsMatch(normalized, simpleDomainPattern))
             return normalized;
 
         return null;
@@ -630,8 +629,8 @@ public partial class DomainProfileReportViewModel : ObservableObject
                     return;
                 }
 
-                var tempFile = System.IO.Path.Combine(
-                    System.IO.Path.GetTempPath(),
+                var tempFile = Path.Combine(
+                    Path.GetTempPath(),
                     $"obrobex_profile_{Guid.NewGuid():N}.txt");
                 await File.WriteAllTextAsync(tempFile, string.Join("\n", fileDomains));
                 inputPath = tempFile;
@@ -942,14 +941,14 @@ public partial class DomainProfileReportViewModel : ObservableObject
             if (trimmed.Contains("Progress:") || trimmed.Contains("Scanning"))
             {
                 // Try to extract domain
-                var domainMatch = System.Text.RegularExpressions.Regex.Match(trimmed, @"Scanning\s+(\S+)");
+                var domainMatch = Regex.Match(trimmed, @"Scanning\s+(\S+)");
                 if (domainMatch.Success)
                 {
                     _currentProgressDomain = domainMatch.Groups[1].Value.TrimEnd('.');
                 }
 
                 // Try to extract current progress (Format: "(N/M)")
-                var progressMatch = System.Text.RegularExpressions.Regex.Match(trimmed, @"\((\d+)/(\d+)\)");
+                var progressMatch = Regex.Match(trimmed, @"\((\d+)/(\d+)\)");
                 if (progressMatch.Success)
                 {
                     if (int.TryParse(progressMatch.Groups[1].Value, out int current) &&

@@ -512,8 +512,7 @@ public partial class ReportCombinatorViewModel : ObservableObject
                 if (hr < 0)
                     return false;
 
-                IShellItem result;
-                dialog.GetResult(out result);
+                dialog.GetResult(out var result);
                 
                 result.GetDisplayName(SIGDN.SIGDN_FILESYSPATH, out string path);
                 SelectedPath = path;
